@@ -1,8 +1,5 @@
 using Microsoft.VisualStudio.SharePoint.Commands;
-using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Administration.Health;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint;
 
 namespace SPAttachCommands

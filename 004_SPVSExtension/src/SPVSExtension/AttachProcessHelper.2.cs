@@ -8,7 +8,7 @@ namespace SPVSExtension
     /// <summary>
     /// Wraps the IDE debugger so a local process can be found and attached by name.
     /// </summary>
-    public class AttachProcessHelper
+    public partial class AttachProcessHelper
     {
         private DTE2 _dte2;
         private EnvDTE.Debugger _debugger;
@@ -19,20 +19,9 @@ namespace SPVSExtension
         {
             // The casts throw if the object passed in does not expose DTE2 and the debugger
             // interface.
+            _dte = dte;
             _dte2 = (DTE2)dte;
             _debugger = (EnvDTE.Debugger)_dte2.Debugger;
-        }
-
-        public bool AttachToProcessByName(string processName)
-        {
-            Process2 process = GetProcessByName(processName);
-            if (process != null)
-            {
-                process.Attach();
-                return true;
-            }
-
-            return false;
         }
 
         public Process2 GetProcessByName(string processName)

@@ -9,16 +9,9 @@ namespace SPVSExtension
     /// <summary>
     /// Helper class for process attaching.
     /// </summary>
-    class AttachProcessHelper
+    public partial class AttachProcessHelper
     {
         private DTE _dte;
-
-        #region Constructor
-        public AttachProcessHelper(DTE dte)
-        {
-            _dte = dte;
-        }
-        #endregion
 
         /// <summary>
         /// Attaches to a process by name.
