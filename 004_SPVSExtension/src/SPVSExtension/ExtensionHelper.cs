@@ -56,7 +56,7 @@ namespace SPVSExtension
                     LogToOutputWindows(project, $"Restarting timer job: {timerJobName}");
                     // Each job is started by name through the site connection; a failed job logs
                     // its response message and the loop goes on to the next one.
-                    StartTimerJobResult result = connection.ExecuteCommand<string, StartTimerJobResult>("PZallenor.StartTimerJob", timerJobName);
+                    StartTimerJobResult result = connection.ExecuteCommand<string, StartTimerJobResult>("SampleDev.StartTimerJob", timerJobName);
 
                     if (result.Succeeded)
                     {

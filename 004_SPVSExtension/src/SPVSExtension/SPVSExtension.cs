@@ -119,7 +119,7 @@ namespace SPVSExtension
             string siteUrl = project.SiteUrl.AbsoluteUri;
             LogToOutputWindows("Site URL: " + siteUrl);
 
-            string appPoolName = scc.ExecuteCommand<string>("FenveVo.GetAppPoolName");
+            string appPoolName = scc.ExecuteCommand<string>("SampleDev.GetAppPoolName");
             LogToOutputWindows("Application pool name: " + appPoolName);
 
             // Returns 0 when no w3wp process matches, and then the attach below reports failure.
