@@ -1,11 +1,13 @@
 // Part of the stand-ins (see README.md): this machine's running processes, read from /proc, for the
-// stand-ins of the debugger, WMI, the service controller and IIS. A process that has ended but has
-// not been reaped by its parent yet is left out.
+// stand-ins of the debugger, WMI, the service controller and IIS. Only processes with an executable
+// are listed: kernel threads, and processes that have ended but not been reaped yet, are left out.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
 
 namespace Stubs
 {
@@ -13,7 +15,7 @@ namespace Stubs
     {
         public static IEnumerable<Process> All()
         {
-            return Process.GetProcesses().Where(p => IsRunning(p.Id));
+            return Process.GetProcesses().Where(p => ExecutablePath(p) != null);
         }
 
         /// <summary>
@@ -24,16 +26,14 @@ namespace Stubs
             return All().Where(p => string.Equals(Path.GetFileName(ExecutablePath(p)), fileName, StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>
+        /// The full path of the process's executable, or null when it has none.
+        /// </summary>
         public static string ExecutablePath(Process process)
         {
-            try
-            {
-                return process.MainModule.FileName;
-            }
-            catch (Exception)
-            {
-                return process.ProcessName;
-            }
+            var path = new byte[4096];
+            long length = readlink($"/proc/{process.Id}/exe", path, path.Length);
+            return length < 0 ? null : Encoding.UTF8.GetString(path, 0, (int)length);
         }
 
         /// <summary>
@@ -44,17 +44,7 @@ namespace Stubs
             return File.ReadAllText($"/proc/{process.Id}/cmdline").TrimEnd('\0').Replace('\0', ' ');
         }
 
-        private static bool IsRunning(int id)
-        {
-            try
-            {
-                string stat = File.ReadAllText($"/proc/{id}/stat");
-                return stat[stat.LastIndexOf(')') + 2] != 'Z';
-            }
-            catch (IOException)
-            {
-                return false;
-            }
-        }
+        [DllImport("libc", SetLastError = true)]
+        private static extern long readlink(string path, byte[] buffer, long size);
     }
 }

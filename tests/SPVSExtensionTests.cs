@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Tests
@@ -48,6 +49,77 @@ namespace Tests
                 Assert.Contains("IE cache file list: a.js", output);
                 Assert.Contains("IE cache delete rule: All from current site", output);
                 Assert.Contains("<IECacheDeleteRule>AllFromCurrentSite</IECacheDeleteRule>", File.ReadAllText(workspace.ProjectFile));
+            }
+        }
+
+        [Fact]
+        public void AttachToW3wpAttachesTheWorkerProcessOfTheSitesApplicationPool()
+        {
+            using (var workspace = new Workspace())
+            {
+                Workspace.StartWorkerProcess("SharePoint Central Administration v4");
+                string output = workspace.Run("SPVSExtension", "menu", "Attach debugger to W3WP");
+                Assert.Contains("Action: Application pool name: SharePoint - 80", output);
+                Assert.Contains("Action: Application pool process ID: 0", output);
+                Assert.Contains("Action: Failed to attach to W3WP process", output);
+
+                int id = Workspace.StartWorkerProcess("SharePoint - 80");
+                output = workspace.Run("SPVSExtension", "menu", "Attach debugger to W3WP");
+                Assert.Contains($"Action: Application pool process ID: {id}", output);
+                Assert.Contains($"Debugger: attached to {Workspace.InBin("w3wp.exe")} (ID {id})", output);
+                Assert.Contains("Action: Debugger attached to W3WP process", output);
+            }
+        }
+
+        [Fact]
+        public void AttachToOwsTimerAndVsspHost4AttachTheirProcessesAndReportOnesNotRunning()
+        {
+            using (var workspace = new Workspace())
+            {
+                int owsTimer = Workspace.Start(Workspace.InBin("OWSTIMER.EXE"));
+                int vsspHost = Workspace.Start(Workspace.InBin("vssphost4.exe"));
+                string output = workspace.Run("SPVSExtension", "menu", "Attach debugger to OWSTIMER")
+                    + workspace.Run("SPVSExtension", "menu", "Attach debugger to VSSPHOST4")
+                    + workspace.Run("SPVSExtension", "step", "FenveVo.AttachToVsspHost4");
+                Assert.Contains($"Debugger: attached to {Workspace.InBin("OWSTIMER.EXE")} (ID {owsTimer})", output);
+                Assert.Contains("Verbose: Debugger attached to owstimer.exe process", output);
+                Assert.Equal(2, Workspace.Count(output, $"Debugger: attached to {Workspace.InBin("vssphost4.exe")} (ID {vsspHost})"));
+                Assert.Equal(2, Workspace.Count(output, "Verbose: Debugger attached to vssphost4.exe process"));
+
+                Workspace.EndPlaceholders();
+                output = workspace.Run("SPVSExtension", "menu", "Attach debugger to OWSTIMER");
+                Assert.Contains("Verbose: Failed to attach to owstimer.exe process", output);
+            }
+        }
+
+        [Fact]
+        public void RecycleW3wpReplacesTheWorkerProcessOfTheSitesApplicationPool()
+        {
+            using (var workspace = new Workspace())
+            {
+                int centralAdministration = Workspace.StartWorkerProcess("SharePoint Central Administration v4");
+                int site = Workspace.StartWorkerProcess("SharePoint - 80");
+                Assert.Contains("Verbose: IIS application pool recycled", workspace.Run("SPVSExtension", "menu", "Recycle W3WP"));
+
+                int[] workers = Workspace.Running("w3wp.exe");
+                Assert.Equal(2, workers.Length);
+                Assert.Contains(centralAdministration, workers);
+                Assert.DoesNotContain(site, workers);
+            }
+        }
+
+        [Fact]
+        public void RestartOwsTimerRestartsTheTimerService()
+        {
+            using (var workspace = new Workspace())
+            {
+                int before = Workspace.Start(Workspace.InBin("OWSTIMER.EXE"));
+                Assert.Contains("Action: OWSTIMER service restarted", workspace.Run("SPVSExtension", "menu", "Restart OWSTIMER"));
+                int after = Workspace.Running("OWSTIMER.EXE").Single();
+                Assert.NotEqual(before, after);
+
+                Assert.Contains("Action: OWSTIMER service restarted", workspace.Run("SPVSExtension", "step", "FenveVo.RestartOwsTimer"));
+                Assert.NotEqual(after, Workspace.Running("OWSTIMER.EXE").Single());
             }
         }
     }

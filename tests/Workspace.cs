@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
@@ -16,6 +18,11 @@ namespace Tests
     public sealed class Workspace : IDisposable
     {
         public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+
+        public static string InBin(string file)
+        {
+            return Path.Combine(Bin, file);
+        }
 
         private readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
@@ -45,7 +52,7 @@ namespace Tests
             Console.SetOut(output);
             try
             {
-                string[] args = { Path.Combine(Bin, extension + ".dll"), Path.Combine(Bin, commands + ".dll"), ProjectFile };
+                string[] args = { InBin(extension + ".dll"), InBin(commands + ".dll"), ProjectFile };
                 VisualStudio.Program.Main(args.Concat(action).ToArray());
             }
             finally
@@ -62,8 +69,60 @@ namespace Tests
 
         public int RunningJobs => XDocument.Load(FarmFile).Descendants("RunningJob").Count();
 
+        /// <summary>
+        /// Starts an executable as IIS or the service control manager would, and waits until it runs.
+        /// </summary>
+        public static int Start(string executable, string arguments = "")
+        {
+            int id = Process.Start(new ProcessStartInfo(executable, arguments) { UseShellExecute = false }).Id;
+            for (int i = 0; i < 100 && !Running(executable).Contains(id); i++)
+            {
+                Thread.Sleep(20);
+            }
+            return id;
+        }
+
+        /// <summary>
+        /// Starts the placeholder w3wp.exe of an application pool, with its command line as IIS gives it.
+        /// </summary>
+        public static int StartWorkerProcess(string pool)
+        {
+            return Start(InBin("w3wp.exe"), $"-ap \"\\\"{pool}\\\"\" -v \"\\\"v4.0\\\"\"");
+        }
+
+        /// <summary>
+        /// The IDs of the running processes of an executable, or of a placeholder in bin/, by the
+        /// path they were started with.
+        /// </summary>
+        public static int[] Running(string executable)
+        {
+            string path = InBin(executable);
+            return Process.GetProcesses().Where(p => CommandLine(p.Id).Split('\0')[0] == path).Select(p => p.Id).ToArray();
+        }
+
+        private static string CommandLine(int id)
+        {
+            try
+            {
+                return File.ReadAllText($"/proc/{id}/cmdline");
+            }
+            catch (IOException)
+            {
+                return string.Empty;
+            }
+        }
+
+        public static void EndPlaceholders()
+        {
+            foreach (int id in new[] { "w3wp.exe", "OWSTIMER.EXE", "vssphost4.exe" }.SelectMany(Running))
+            {
+                Process.GetProcessById(id).Kill();
+            }
+        }
+
         public void Dispose()
         {
+            EndPlaceholders();
             Directory.Delete(folder, true);
         }
     }
