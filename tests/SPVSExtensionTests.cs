@@ -6,6 +6,12 @@ namespace Tests
 {
     public class SPVSExtensionTests
     {
+        // The second is longer than the first, so the cache's enumeration has to grow its buffer.
+        private const string SiteScript = "http://localhost/sites/dev/app.js";
+        private const string SiteStyle = "http://localhost/sites/dev/Style_Library/en-us/Themable/site.css";
+        private const string SitePage = "http://localhost/sites/dev/default.aspx";
+        private const string OtherSiteScript = "http://localhost:2013/_layouts/15/app.js";
+
         [Fact]
         public void StartTimerJobsStartsTheRelatedJobsByNameOrTitleAndThenFindsThemRunning()
         {
@@ -101,6 +107,7 @@ namespace Tests
                 int site = Workspace.StartWorkerProcess("SharePoint - 80");
                 Assert.Contains("Verbose: IIS application pool recycled", workspace.Run("SPVSExtension", "menu", "Recycle W3WP"));
 
+                Workspace.Await(() => Workspace.Running("w3wp.exe").Length == 2);
                 int[] workers = Workspace.Running("w3wp.exe");
                 Assert.Equal(2, workers.Length);
                 Assert.Contains(centralAdministration, workers);
@@ -120,6 +127,38 @@ namespace Tests
 
                 Assert.Contains("Action: OWSTIMER service restarted", workspace.Run("SPVSExtension", "step", "FenveVo.RestartOwsTimer"));
                 Assert.NotEqual(after, Workspace.Running("OWSTIMER.EXE").Single());
+            }
+        }
+
+        [Fact]
+        public void ClearIECacheDeletesTheSitesFilesThatThePropertiesSelectAndKeepsTheRest()
+        {
+            using (var workspace = new Workspace())
+            {
+                workspace.Cache(SiteScript, SiteStyle, SitePage, OtherSiteScript);
+                Assert.Contains("Verbose: Number of files deleted from IE cache: 0", workspace.Run("SPVSExtension", "step", "FenveVo.ClearIECache"));
+                Assert.Equal(4, workspace.CachedUrls().Length);
+
+                workspace.Run("SPVSExtension", "properties", "IE cache file list=APP.js", @"IE cache file pattern=\.css$");
+                string output = workspace.Run("SPVSExtension", "step", "FenveVo.ClearIECache");
+                Assert.Contains($"Verbose: Deleting file from IE cache: '{SiteScript}'", output);
+                Assert.Contains($"Verbose: Deleting file from IE cache: '{SiteStyle}'", output);
+                Assert.Contains("Verbose: Number of files deleted from IE cache: 2", output);
+                Assert.Equal(new[] { SitePage, OtherSiteScript }, workspace.CachedUrls());
+            }
+        }
+
+        [Theory]
+        [InlineData("All from current site", OtherSiteScript)]
+        [InlineData("No site specific", SitePage)]
+        public void ClearIECacheFollowsTheDeleteRuleAgainstTheSiteUrl(string rule, string kept)
+        {
+            using (var workspace = new Workspace())
+            {
+                workspace.Cache(SiteScript, SiteStyle, SitePage, OtherSiteScript);
+                workspace.Run("SPVSExtension", "properties", "IE cache file list=app.js", @"IE cache file pattern=\.css$", $"IE cache delete rule={rule}");
+                Assert.Contains("Verbose: Number of files deleted from IE cache: 3", workspace.Run("SPVSExtension", "step", "FenveVo.ClearIECache"));
+                Assert.Equal(new[] { kept }, workspace.CachedUrls());
             }
         }
     }

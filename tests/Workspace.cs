@@ -34,11 +34,31 @@ namespace Tests
                 File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
             }
             Environment.SetEnvironmentVariable("SHAREPOINT_FARM", FarmFile);
+            Directory.CreateDirectory(CacheFolder);
+            Environment.SetEnvironmentVariable("WININET_CACHE", CacheFolder);
         }
 
         public string ProjectFile => Path.Combine(folder, "SharePointProject1.csproj");
 
         public string FarmFile => Path.Combine(folder, "farm.xml");
+
+        public string CacheFolder => Path.Combine(folder, "iecache");
+
+        /// <summary>
+        /// Puts entries into the IE cache, one file an entry holding its URL, in this order.
+        /// </summary>
+        public void Cache(params string[] urls)
+        {
+            for (int i = 0; i < urls.Length; i++)
+            {
+                File.WriteAllText(Path.Combine(CacheFolder, $"entry{i}"), urls[i] + "\n");
+            }
+        }
+
+        public string[] CachedUrls()
+        {
+            return Directory.GetFiles(CacheFolder).OrderBy(f => f).Select(f => File.ReadAllText(f).Trim()).ToArray();
+        }
 
         /// <summary>
         /// Runs VisualStudio.exe with SPVSExtension (and SPVSCommands) or SPAttachExtension (and
@@ -75,11 +95,19 @@ namespace Tests
         public static int Start(string executable, string arguments = "")
         {
             int id = Process.Start(new ProcessStartInfo(executable, arguments) { UseShellExecute = false }).Id;
-            for (int i = 0; i < 100 && !Running(executable).Contains(id); i++)
+            Await(() => Running(executable).Contains(id));
+            return id;
+        }
+
+        /// <summary>
+        /// Waits up to two seconds for a process to start or end.
+        /// </summary>
+        public static void Await(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
             {
                 Thread.Sleep(20);
             }
-            return id;
         }
 
         /// <summary>

@@ -34,50 +34,31 @@ namespace SPVSExtension
         private static extern bool DeleteUrlCacheEntry(IntPtr lpszUrlName);
 
         /// <summary>
-        /// Explicit 80-byte layout with 4-byte pointer slots matches the 32-bit ANSI structure; in
-        /// a 64-bit process these offsets would not line up.
+        /// Sequential layout: the pointer fields take the process's pointer size, so the offsets
+        /// line up with the ANSI structure in a 32-bit and in a 64-bit process.
         /// </summary>
-        [StructLayout(LayoutKind.Explicit, Size = 80)]
+        [StructLayout(LayoutKind.Sequential)]
         private struct INTERNET_CACHE_ENTRY_INFOA
         {
-            [FieldOffset(0)]
             internal uint dwStructSize;
-            [FieldOffset(4)]
             internal IntPtr lpszSourceUrlName;
-            [FieldOffset(8)]
             internal IntPtr lpszLocalFileName;
-            [FieldOffset(12)]
             internal uint CacheEntryType;
-            [FieldOffset(16)]
             internal uint dwUseCount;
-            [FieldOffset(20)]
             internal uint dwHitRate;
-            [FieldOffset(24)]
             internal uint dwSizeLow;
-            [FieldOffset(28)]
             internal uint dwSizeHigh;
-            [FieldOffset(32)]
             internal System.Runtime.InteropServices.ComTypes.FILETIME LastModifiedTime;
-            [FieldOffset(40)]
             internal System.Runtime.InteropServices.ComTypes.FILETIME ExpireTime;
-            [FieldOffset(48)]
             internal System.Runtime.InteropServices.ComTypes.FILETIME LastAccessTime;
-            [FieldOffset(56)]
             internal System.Runtime.InteropServices.ComTypes.FILETIME LastSyncTime;
-            [FieldOffset(64)]
             internal IntPtr lpHeaderInfo;
-            [FieldOffset(68)]
             internal uint dwHeaderInfoSize;
-            [FieldOffset(72)]
             internal IntPtr lpszFileExtension;
             /// <summary>
-            /// dwReserved and dwExemptDelta share offset 76, mirroring the union in the native
-            /// structure.
+            /// The native structure holds dwReserved in a union with dwExemptDelta.
             /// </summary>
-            [FieldOffset(76)]
             internal uint dwReserved;
-            [FieldOffset(76)]
-            internal uint dwExemptDelta;
         }
         #region Public
         /// <summary>

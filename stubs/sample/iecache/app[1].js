@@ -1,0 +1,1 @@
+http://localhost/sites/dev/_layouts/15/app.js

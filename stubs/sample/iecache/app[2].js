@@ -1,0 +1,1 @@
+http://localhost:2013/_layouts/15/app.js
