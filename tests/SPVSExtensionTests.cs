@@ -93,8 +93,10 @@ namespace Tests
                 Assert.Equal(2, Workspace.Count(output, "Verbose: Debugger attached to vssphost4.exe process"));
 
                 Workspace.EndPlaceholders();
+                Workspace.StartElevenCharacterProcess();
                 output = workspace.Run("SPVSExtension", "menu", "Attach debugger to OWSTIMER");
                 Assert.Contains("Verbose: Failed to attach to owstimer.exe process", output);
+                Assert.DoesNotContain("Debugger: attached", output);
             }
         }
 

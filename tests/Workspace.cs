@@ -140,9 +140,20 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// Starts a process whose path has 11 characters, one fewer than owstimer.exe.
+        /// </summary>
+        public static void StartElevenCharacterProcess()
+        {
+            File.Copy(InBin("OWSTIMER.EXE"), ElevenCharacterPath, true);
+            Start(ElevenCharacterPath);
+        }
+
+        private const string ElevenCharacterPath = "/tmp/owstmr";
+
         public static void EndPlaceholders()
         {
-            foreach (int id in new[] { "w3wp.exe", "OWSTIMER.EXE", "vssphost4.exe" }.SelectMany(Running))
+            foreach (int id in new[] { "w3wp.exe", "OWSTIMER.EXE", "vssphost4.exe", ElevenCharacterPath }.SelectMany(Running))
             {
                 Process.GetProcessById(id).Kill();
             }

@@ -1,3 +1,5 @@
+extern alias SPVS;
+
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -183,6 +185,7 @@ namespace SPAttachExtension
 
         void miRecycleW3wp_Click(object sender, MenuItemEventArgs e)
         {
+            SPVS::SPVSExtension.ExtensionHelper.RecycleW3wp((ISharePointProject)e.Owner);
         }
 
         void miAttachToW3wp_Click(object sender, MenuItemEventArgs e)
@@ -246,10 +249,7 @@ namespace SPAttachExtension
             foreach (Process2 proc in debugger.LocalProcesses)
             {
                 // Case-insensitive suffix match, so a full path ending in the name also matches.
-                // If the name is absent, LastIndexOf gives -1, which equals the length difference
-                // only when the process name is one character shorter than the searched name; that
-                // case can also attach.
-                if (proc.Name.ToUpper().LastIndexOf(processName.ToUpper()) == proc.Name.Length - processName.Length)
+                if (proc.Name.EndsWith(processName, StringComparison.OrdinalIgnoreCase))
                 {
                     proc.Attach();
                     // Only the first matching process is attached, even when several instances of
@@ -396,10 +396,9 @@ namespace SPAttachExtension
                 {
                     strValue = ProjectFilePropertyDefaultValue;
                 }
-                // An unset or unreadable property becomes the empty default, so Split returns a
-                // one-element array holding an empty string, not an empty array. RestartTimerJobs
-                // then sends that empty name to StartServiceJob.
-                return strValue.Split('|');
+                // An unset or unreadable property becomes the empty default, which reads back as
+                // no jobs.
+                return strValue.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
             }
 
             set
@@ -407,12 +406,7 @@ namespace SPAttachExtension
                 // Entries are joined with '|', the same separator the getter splits on. A job name
                 // that itself contains '|' comes back as two entries.
                 var strValue = (value == null) ? string.Empty : string.Join("|", value);
-                // An empty or null list is not written, so clearing every entry in the grid leaves
-                // the previous stored value in the project file.
-                if (!string.IsNullOrEmpty(strValue))
-                {
-                    projectStorage.SetPropertyValue(ProjectFilePropertyId, string.Empty, 1, strValue);
-                }
+                projectStorage.SetPropertyValue(ProjectFilePropertyId, string.Empty, 1, strValue);
             }
         }
     }
@@ -435,10 +429,9 @@ namespace SPAttachExtension
                 foreach (var item in names)
                 {
                     LogToOutputWindows(project, string.Format("Restarting timer job: {0}", item));
-                    // The bool result is not checked, so "Job started" is logged whatever the
-                    // command returned.
+                    // The command returns false for a job that is missing or already running.
                     var jobStarted = spDevEnv.ExecuteCommand<string, bool>("StartServiceJob", item);
-                    LogToOutputWindows(project, "Job started");
+                    LogToOutputWindows(project, jobStarted ? "Job started" : "Job not started");
                 }
             }
         }

@@ -25,7 +25,7 @@ namespace SPVSExtension
                 // Suffix test ignoring case: the name must end with processName, so a full path
                 // like C:\...\OWSTIMER.EXE matches "owstimer.exe". Only the first match is
                 // attached.
-                if (process.Name.ToUpper().LastIndexOf(processName.ToUpper()) == process.Name.Length - processName.Length)
+                if (process.Name.EndsWith(processName, StringComparison.OrdinalIgnoreCase))
                 {
                     process.Attach();
                     return true;

@@ -104,7 +104,7 @@ namespace SPVSExtension
         /// Calls a non-public static method of the tools' assembly by reflection, so a missing type
         /// or method is only found at run time and ends up in the logged failure paths.
         /// </summary>
-        internal static void RecycleW3wp(ISharePointProject project)
+        public static void RecycleW3wp(ISharePointProject project)
         {
             try
             {
