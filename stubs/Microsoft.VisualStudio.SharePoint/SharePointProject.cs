@@ -97,13 +97,10 @@ namespace Microsoft.VisualStudio.SharePoint
 
     public class SharePointProjectMenuItemsRequestedEventArgs : EventArgs
     {
-        public SharePointProjectMenuItemsRequestedEventArgs(ISharePointProject project, IMenuItemCollection actionMenuItems)
+        public SharePointProjectMenuItemsRequestedEventArgs(IMenuItemCollection actionMenuItems)
         {
-            Project = project;
             ActionMenuItems = actionMenuItems;
         }
-
-        public ISharePointProject Project { get; }
 
         public IMenuItemCollection ActionMenuItems { get; }
     }

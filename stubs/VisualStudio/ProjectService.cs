@@ -54,7 +54,7 @@ namespace VisualStudio
         public int ClickMenuItem(ISharePointProject project, string text)
         {
             var items = new MenuItemCollection();
-            ProjectMenuItemsRequested?.Invoke(this, new SharePointProjectMenuItemsRequestedEventArgs(project, items));
+            ProjectMenuItemsRequested?.Invoke(this, new SharePointProjectMenuItemsRequestedEventArgs(items));
             MenuItem item = items.FirstOrDefault(i => i.Text == text);
             if (item == null)
             {
