@@ -44,6 +44,7 @@ namespace Tests
         {
             using (var workspace = new Workspace())
             {
+                Workspace.StartWorkerProcessWithoutCommandLine();
                 string output = workspace.Run("SPAttachExtension", "menu", "Attach debugger to W3WP");
                 Assert.Contains("Status: Application pool process ID: 0", output);
                 Assert.DoesNotContain("Debugger", output);

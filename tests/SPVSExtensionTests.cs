@@ -11,6 +11,7 @@ namespace Tests
         private const string SiteStyle = "http://localhost/sites/dev/Style_Library/en-us/Themable/site.css";
         private const string SitePage = "http://localhost/sites/dev/default.aspx";
         private const string OtherSiteScript = "http://localhost:2013/_layouts/15/app.js";
+        private const string NotAUri = "app.js";
 
         [Fact]
         public void StartTimerJobsStartsTheRelatedJobsByNameOrTitleAndThenFindsThemRunning()
@@ -63,6 +64,7 @@ namespace Tests
         {
             using (var workspace = new Workspace())
             {
+                Workspace.StartWorkerProcessWithoutCommandLine();
                 Workspace.StartWorkerProcess("SharePoint Central Administration v4");
                 string output = workspace.Run("SPVSExtension", "menu", "Attach debugger to W3WP");
                 Assert.Contains("Action: Application pool name: SharePoint - 80", output);
@@ -137,16 +139,16 @@ namespace Tests
         {
             using (var workspace = new Workspace())
             {
-                workspace.Cache(SiteScript, SiteStyle, SitePage, OtherSiteScript);
+                workspace.Cache(NotAUri, SiteScript, SiteStyle, SitePage, OtherSiteScript);
                 Assert.Contains("Verbose: Number of files deleted from IE cache: 0", workspace.Run("SPVSExtension", "step", "FenveVo.ClearIECache"));
-                Assert.Equal(4, workspace.CachedUrls().Length);
+                Assert.Equal(5, workspace.CachedUrls().Length);
 
                 workspace.Run("SPVSExtension", "properties", "IE cache file list=APP.js", @"IE cache file pattern=\.css$");
                 string output = workspace.Run("SPVSExtension", "step", "FenveVo.ClearIECache");
                 Assert.Contains($"Verbose: Deleting file from IE cache: '{SiteScript}'", output);
                 Assert.Contains($"Verbose: Deleting file from IE cache: '{SiteStyle}'", output);
                 Assert.Contains("Verbose: Number of files deleted from IE cache: 2", output);
-                Assert.Equal(new[] { SitePage, OtherSiteScript }, workspace.CachedUrls());
+                Assert.Equal(new[] { NotAUri, SitePage, OtherSiteScript }, workspace.CachedUrls());
             }
         }
 

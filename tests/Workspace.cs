@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -62,7 +63,8 @@ namespace Tests
 
         /// <summary>
         /// Runs VisualStudio.exe with SPVSExtension (and SPVSCommands) or SPAttachExtension (and
-        /// SPAttachCommands) on the project, and gives what it printed.
+        /// SPAttachCommands) on the project, and gives what it printed. A run that has not ended
+        /// within a minute fails the test.
         /// </summary>
         public string Run(string extension, params string[] action)
         {
@@ -73,7 +75,9 @@ namespace Tests
             try
             {
                 string[] args = { InBin(extension + ".dll"), InBin(commands + ".dll"), ProjectFile };
-                VisualStudio.Program.Main(args.Concat(action).ToArray());
+                var run = new Thread(() => VisualStudio.Program.Main(args.Concat(action).ToArray())) { IsBackground = true };
+                run.Start();
+                Assert.True(run.Join(TimeSpan.FromMinutes(1)), $"{string.Join(" ", action)} has not ended");
             }
             finally
             {
@@ -119,6 +123,19 @@ namespace Tests
         }
 
         /// <summary>
+        /// Starts a placeholder w3wp.exe that shows an empty command line, as a worker process under
+        /// another account shows none to WMI.
+        /// </summary>
+        public static void StartWorkerProcessWithoutCommandLine()
+        {
+            int id = Process.Start(new ProcessStartInfo("bash", $"-c \"exec -a '' '{InBin("w3wp.exe")}'\"") { UseShellExecute = false }).Id;
+            Await(() => CommandLine(id) == "\0");
+            WithoutCommandLine.Add(id);
+        }
+
+        private static readonly List<int> WithoutCommandLine = new List<int>();
+
+        /// <summary>
         /// The IDs of the running processes of an executable, or of a placeholder in bin/, by the
         /// path they were started with.
         /// </summary>
@@ -153,10 +170,11 @@ namespace Tests
 
         public static void EndPlaceholders()
         {
-            foreach (int id in new[] { "w3wp.exe", "OWSTIMER.EXE", "vssphost4.exe", ElevenCharacterPath }.SelectMany(Running))
+            foreach (int id in new[] { "w3wp.exe", "OWSTIMER.EXE", "vssphost4.exe", ElevenCharacterPath }.SelectMany(Running).Concat(WithoutCommandLine))
             {
                 Process.GetProcessById(id).Kill();
             }
+            WithoutCommandLine.Clear();
         }
 
         public void Dispose()

@@ -133,8 +133,7 @@ namespace SPAttachExtension
             SPAttachProjectProps myProps = null;
 
             // The props object is cached in the project annotations, one per project.
-            // RestartTimerJobs finds jobs only after this handler has run at least once for the
-            // project; until then it does nothing.
+            // RestartTimerJobs adds it when it runs before this handler has.
             if (!e.Project.Annotations.TryGetValue<SPAttachProjectProps>(out myProps))
             {
                 myProps = new SPAttachProjectProps(e.Project);
@@ -287,24 +286,28 @@ namespace SPAttachExtension
             // Queries local WMI only. The query lists w3wp.exe processes on this machine, not
             // those on a remote SharePoint server.
             ManagementScope scope = new ManagementScope("\\\\localhost\\root\\cimv2");
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_Process where Name='w3wp.exe'");
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_Process where Name='w3wp.exe'");
             searcher.Scope = scope;
+            using ManagementObjectCollection processes = searcher.Get();
 
-            foreach (ManagementObject process in searcher.Get())
+            foreach (ManagementObject process in processes)
             {
-                // CommandLine can be null for processes the caller may not inspect; Regex.Matches
-                // throws on null.
-                string commandLine = (string)process.GetPropertyValue("CommandLine");
-                string currentAppPoolName = GetAppPoolNameFromCommandLine(commandLine);
-
-                // A w3wp.exe without an -ap argument yields an empty name. Such a process matches
-                // only when appPoolName is also empty.
-                if (currentAppPoolName.ToUpper() == appPoolName.ToUpper())
+                using (process)
                 {
-                    // WMI reports ProcessId as a uint32, so the cast unboxes directly. Any other
-                    // boxed type would throw here.
-                    procId = (uint)process.GetPropertyValue("ProcessId");
-                    break;
+                    // CommandLine can be null for processes the caller may not inspect; such a
+                    // process reads as one without an -ap argument.
+                    string commandLine = (string)process.GetPropertyValue("CommandLine") ?? String.Empty;
+                    string currentAppPoolName = GetAppPoolNameFromCommandLine(commandLine);
+
+                    // A w3wp.exe without an -ap argument yields an empty name. Such a process matches
+                    // only when appPoolName is also empty.
+                    if (currentAppPoolName.ToUpper() == appPoolName.ToUpper())
+                    {
+                        // WMI reports ProcessId as a uint32, so the cast unboxes directly. Any other
+                        // boxed type would throw here.
+                        procId = (uint)process.GetPropertyValue("ProcessId");
+                        break;
+                    }
                 }
             }
             // Returns 0 when no worker process serves the pool. AttachToAppPool(0) then finds no
@@ -420,8 +423,13 @@ namespace SPAttachExtension
 
             SPAttachProjectProps myProps = null;
 
-            // When the annotation is missing, no jobs are started and nothing beyond the first log
-            // line is written.
+            // A project whose properties have not been shown yet has no annotation; it gets one
+            // here, as the properties handler would give it.
+            if (!project.Annotations.TryGetValue<SPAttachProjectProps>(out myProps))
+            {
+                project.Annotations.Add<SPAttachProjectProps>(new SPAttachProjectProps(project));
+            }
+
             if (project.Annotations.TryGetValue<SPAttachProjectProps>(out myProps))
             {
                 List<string> names = new List<string>(myProps.RelatedTimerJobs);
@@ -446,7 +454,7 @@ namespace SPAttachExtension
             {
                 TimeSpan timeout = TimeSpan.FromSeconds(timeOut);
 
-                ServiceController controller = new ServiceController(serviceName);
+                using ServiceController controller = new ServiceController(serviceName);
                 // The service is stopped only when it is Running. From any other state Start is
                 // called directly, and it throws if the service is still stopping or pending.
                 if (controller.Status == ServiceControllerStatus.Running)

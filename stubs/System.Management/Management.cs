@@ -2,6 +2,8 @@
 // from this machine's running processes, with their Name, CommandLine and ProcessId.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -19,7 +21,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : Component
     {
         private static readonly Regex ProcessQuery = new Regex(@"^select \* from Win32_Process where Name='([^']*)'$", RegexOptions.IgnoreCase);
         private readonly string queryString;
@@ -43,19 +45,33 @@ namespace System.Management
                 .Select(p => new ManagementObject(new Dictionary<string, object>
                 {
                     ["Name"] = Path.GetFileName(RunningProcesses.ExecutablePath(p)),
-                    ["CommandLine"] = RunningProcesses.CommandLine(p),
+                    ["CommandLine"] = CommandLine(p),
                     ["ProcessId"] = (uint)p.Id,
                 }))
                 .ToList());
         }
+
+        /// <summary>
+        /// WMI gives no command line for a process that it may not inspect; here, for one that shows
+        /// an empty command line.
+        /// </summary>
+        private static string CommandLine(Process process)
+        {
+            string commandLine = RunningProcesses.CommandLine(process);
+            return commandLine.Length == 0 ? null : commandLine;
+        }
     }
 
-    public class ManagementObjectCollection : ReadOnlyCollection<ManagementObject>
+    public class ManagementObjectCollection : ReadOnlyCollection<ManagementObject>, IDisposable
     {
         internal ManagementObjectCollection(IList<ManagementObject> objects) : base(objects) { }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObject
+    public class ManagementObject : Component
     {
         private readonly Dictionary<string, object> properties;
 

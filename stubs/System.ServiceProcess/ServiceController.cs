@@ -2,6 +2,7 @@
 // services. A service runs while its executable does; it is started from the placeholder beside
 // this assembly and stopped by ending its process.
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -16,7 +17,7 @@ namespace System.ServiceProcess
         Running = 4
     }
 
-    public class ServiceController
+    public class ServiceController : Component
     {
         /// <summary>
         /// The services of this machine, by service name, and the executables they run.

@@ -36,9 +36,10 @@ namespace VisualStudio
                     extension.Initialize(service);
                 }
 
-                // Selecting the project in Solution Explorer asks the extensions for its properties.
+                // Selecting the project in Solution Explorer, as its menu and the Properties window
+                // do, asks the extensions for its properties; a deployment selects nothing.
                 var project = new SharePointProject(service, args[2], Assembly.LoadFrom(args[1]));
-                IList<object> propertySources = service.RequestProperties(project);
+                IList<object> propertySources = args[3] == "step" ? null : service.RequestProperties(project);
 
                 switch (args[3])
                 {

@@ -1,7 +1,8 @@
-/* Stand-in for WinINet's URL cache (wininet.dll), built as libwininet.so: the six entry points
+/* Stand-in for WinINet's URL cache (wininet.dll), built as libwininet.so: the seven entry points
  * that SPVSExtension's DeleteIECache declares. The cache is the folder that the WININET_CACHE
  * environment variable names; each file in it is one cache entry, and its first line is the URL
- * the entry was fetched from. The cache holds no groups. As WinINet does, a call that fails
+ * the entry was fetched from. The cache holds no groups, so no group handle is ever handed out
+ * and each one passed in is invalid. As WinINet does, a call that fails
  * returns FALSE or NULL and leaves the error in the last error, which under Mono is errno. */
 #include <dirent.h>
 #include <errno.h>
@@ -11,6 +12,7 @@
 #include <string.h>
 
 #define ERROR_FILE_NOT_FOUND 2
+#define ERROR_INVALID_HANDLE 6
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_NO_MORE_ITEMS 259
 
@@ -139,6 +141,17 @@ int FindNextUrlCacheEntryA(void *handle, INTERNET_CACHE_ENTRY_INFOA *info, DWORD
     return next_entry(find, info, size);
 }
 
+/* Ends an enumeration of the cache entries. */
+int FindCloseUrlCache(void *handle)
+{
+    if (handle == NULL) {
+        errno = ERROR_INVALID_HANDLE;
+        return 0;
+    }
+    free_entries(handle);
+    return 1;
+}
+
 int DeleteUrlCacheEntryA(const char *url)
 {
     char entry_url[4096];
@@ -163,7 +176,7 @@ void *FindFirstUrlCacheGroup(DWORD flags, DWORD filter, void *search_condition, 
 
 int FindNextUrlCacheGroup(void *handle, int64_t *group_id, void *reserved)
 {
-    errno = ERROR_NO_MORE_ITEMS;
+    errno = ERROR_INVALID_HANDLE;
     return 0;
 }
 

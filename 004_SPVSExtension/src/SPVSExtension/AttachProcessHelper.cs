@@ -65,24 +65,28 @@ namespace SPVSExtension
             
             // WMI is used because the app pool name appears only in the w3wp command line.
             var scope = new ManagementScope(@"\\localhost\root\cimv2");
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_Process where Name='w3wp.exe'");
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_Process where Name='w3wp.exe'");
             
             searcher.Scope = scope;
             string commandLine;
             string appPoolNameFromCommandLine;
-            foreach (ManagementObject process in searcher.Get())
+            using ManagementObjectCollection processes = searcher.Get();
+            foreach (ManagementObject process in processes)
             {
-                // CommandLine can be null for processes the caller cannot inspect, such as those
-                // under other accounts without elevation.
-                commandLine = (string)process.GetPropertyValue("CommandLine");
-                appPoolNameFromCommandLine = GetAppPoolNameFromCommandLine(commandLine);
-                
-                
-                // Pool names are compared ignoring case; the first match ends the search.
-                if (appPoolNameFromCommandLine.ToUpper() == appPoolName.ToUpper())
+                using (process)
                 {
-                    result = (uint)process.GetPropertyValue("ProcessId");
-                    break;
+                    // CommandLine can be null for processes the caller cannot inspect, such as those
+                    // under other accounts without elevation; such a process has no pool name.
+                    commandLine = (string)process.GetPropertyValue("CommandLine") ?? string.Empty;
+                    appPoolNameFromCommandLine = GetAppPoolNameFromCommandLine(commandLine);
+                    
+                    
+                    // Pool names are compared ignoring case; the first match ends the search.
+                    if (appPoolNameFromCommandLine.ToUpper() == appPoolName.ToUpper())
+                    {
+                        result = (uint)process.GetPropertyValue("ProcessId");
+                        break;
+                    }
                 }
             }
             return result;

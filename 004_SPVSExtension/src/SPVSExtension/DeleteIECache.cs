@@ -33,6 +33,9 @@ namespace SPVSExtension
         [DllImport("wininet", EntryPoint = "DeleteUrlCacheEntryA", SetLastError = true, CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
         private static extern bool DeleteUrlCacheEntry(IntPtr lpszUrlName);
 
+        [DllImport("wininet", SetLastError = true, CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
+        private static extern bool FindCloseUrlCache(IntPtr hEnumHandle);
+
         /// <summary>
         /// Sequential layout: the pointer fields take the process's pointer size, so the offsets
         /// line up with the ANSI structure in a 32-bit and in a 64-bit process.
@@ -84,13 +87,15 @@ namespace SPVSExtension
             if (enumHandle != IntPtr.Zero && ERROR_NO_MORE_ITEMS == Marshal.GetLastWin32Error())
                 return;
 
-            // Only walks the groups to the end; no group is deleted here.
-            while (true)
+            // Only walks the groups to the end; no group is deleted here. Without a handle there is
+            // no group to walk.
+            while (enumHandle != IntPtr.Zero)
             {
                 returnValue = FindNextUrlCacheGroup(enumHandle, ref GroupId, IntPtr.Zero);
                 if (!returnValue && (ERROR_NO_MORE_ITEMS == Marshal.GetLastWin32Error()
                     || ERROR_FILE_NOT_FOUND == Marshal.GetLastWin32Error()))
                 {
+                    FindCloseUrlCache(enumHandle);
                     break;
                 }
             }
@@ -117,9 +122,8 @@ namespace SPVSExtension
                       CacheEntryInfoBuffer, typeof(INTERNET_CACHE_ENTRY_INFOA));
                 var nameStr = Marshal.PtrToStringAnsi(internetCacheEntry.lpszSourceUrlName);
                 
-                // Throws UriFormatException when a cached name is not an absolute URI, which ends
-                // the whole enumeration.
-                var uri = new Uri(nameStr);
+                // A cached name that is not an absolute URI is kept and the enumeration goes on.
+                Uri.TryCreate(nameStr, UriKind.Absolute, out Uri uri);
                 
             
                
@@ -129,7 +133,7 @@ namespace SPVSExtension
                 CacheEntryInfoBufferSize = CacheEntryInfoBufferSizeInitial;
                 // When a delete succeeds the buffer is left unchanged, so the next pass deletes
                 // the same URL again, fails, and only then moves on.
-                returnValue = shouldDelete(uri)? DeleteUrlCacheEntry(internetCacheEntry.lpszSourceUrlName) : false;
+                returnValue = uri != null && shouldDelete(uri)? DeleteUrlCacheEntry(internetCacheEntry.lpszSourceUrlName) : false;
                 if (!returnValue)
                 {
                     returnValue = FindNextUrlCacheEntry(enumHandle, CacheEntryInfoBuffer,
@@ -156,6 +160,7 @@ namespace SPVSExtension
 
             // Reached only through the ERROR_NO_MORE_ITEMS break; an exception above leaves the
             // buffer allocated.
+            FindCloseUrlCache(enumHandle);
             Marshal.FreeHGlobal(CacheEntryInfoBuffer);
             return;
         }

@@ -39,12 +39,18 @@ namespace SPVSExtension
         }
 
         /// <summary>
-        /// Does nothing when the project carries no SPVSProjectProps annotation.
+        /// Adds the SPVSProjectProps annotation when the project's properties have not been shown
+        /// yet.
         /// </summary>
         internal static void RestartTimerJobs(ISharePointProject project)
         {
             LogToOutputWindows(project, "Restarting timer jobs");
             ISharePointConnection connection = project.SharePointConnection;
+
+            if (!project.Annotations.TryGetValue<SPVSProjectProps>(out _))
+            {
+                project.Annotations.Add(new SPVSProjectProps(project));
+            }
 
             if (project.Annotations.TryGetValue<SPVSProjectProps>(out var props))
             {
@@ -80,7 +86,7 @@ namespace SPVSExtension
             try
             {
                 TimeSpan svcTimeout = TimeSpan.FromSeconds(timeOut);
-                System.ServiceProcess.ServiceController sc = new System.ServiceProcess.ServiceController(serviceName);
+                using System.ServiceProcess.ServiceController sc = new System.ServiceProcess.ServiceController(serviceName);
 
                 // Only a running service is stopped first; a service in any other state goes
                 // straight to Start.
@@ -136,6 +142,12 @@ namespace SPVSExtension
             try
             {
                 LogToOutputWindows(project, "Clearing files from IE cache");
+
+                // A project whose properties have not been shown yet gets its annotation here.
+                if (!project.Annotations.TryGetValue<SPVSProjectProps>(out _))
+                {
+                    project.Annotations.Add(new SPVSProjectProps(project));
+                }
 
                 if (project.Annotations.TryGetValue<SPVSProjectProps>(out var props))
                 {
