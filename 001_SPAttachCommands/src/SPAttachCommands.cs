@@ -26,9 +26,9 @@ namespace SPAttachCommands
         public static string GetAppPoolName(ISharePointCommandContext context)
         {
             var site = context.Site;
-            var webAppName = site.WebApplication;
-            var appPoolName = webAppName.ApplicationPool;
-            return appPoolName.Name;
+            var webApplication = site.WebApplication;
+            var appPool = webApplication.ApplicationPool;
+            return appPool.Name;
         }
 
         /// <summary>

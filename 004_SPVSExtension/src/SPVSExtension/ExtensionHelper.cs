@@ -115,8 +115,8 @@ namespace SPVSExtension
             try
             {
                 var asm = typeof(Microsoft.VisualStudio.SharePoint.VSProjectPackage).Assembly;
-                var bdsType = asm.GetType("Microsoft.VisualStudio.SharePoint.Deployment.DeploymentUtils");
-                var recycleAppPoolMethod = bdsType.GetMethod("RecycleAppPool", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                var deploymentUtilsType = asm.GetType("Microsoft.VisualStudio.SharePoint.Deployment.DeploymentUtils");
+                var recycleAppPoolMethod = deploymentUtilsType.GetMethod("RecycleAppPool", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
                 if (recycleAppPoolMethod != null)
                 {
                     recycleAppPoolMethod.Invoke(null, new object[] { project });

@@ -57,23 +57,23 @@ namespace SPVSExtension
         private void ProjectMenuItemsRequested(object sender, SharePointProjectMenuItemsRequestedEventArgs e)
         {
          
-            var mi1 = e.ActionMenuItems.Add("Attach debugger to W3WP");
-            mi1.Click+= miAttachToW3wp_Click;
+            var miAttachW3wp = e.ActionMenuItems.Add("Attach debugger to W3WP");
+            miAttachW3wp.Click+= miAttachToW3wp_Click;
 
-            var mi2 = e.ActionMenuItems.Add("Attach debugger to OWSTIMER");
-            mi2.Click += miAttachToOwsTimer_Click;
+            var miAttachTimer = e.ActionMenuItems.Add("Attach debugger to OWSTIMER");
+            miAttachTimer.Click += miAttachToOwsTimer_Click;
             
-            var mi3 = e.ActionMenuItems.Add("Attach debugger to VSSPHOST4");
-            mi3.Click+= miAttachToVsspHost_Click;
+            var miAttachVsspHost = e.ActionMenuItems.Add("Attach debugger to VSSPHOST4");
+            miAttachVsspHost.Click+= miAttachToVsspHost_Click;
 
-            var mi4 = e.ActionMenuItems.Add("Recycle W3WP");
-            mi4.Click += miRecycleW3wp_Click;
+            var miRecycleW3wp = e.ActionMenuItems.Add("Recycle W3WP");
+            miRecycleW3wp.Click += miRecycleW3wp_Click;
 
-            var mi5 = e.ActionMenuItems.Add("Restart OWSTIMER");
-            mi5.Click+= miRestartOwsTimer_Click;
+            var miRestartTimer = e.ActionMenuItems.Add("Restart OWSTIMER");
+            miRestartTimer.Click+= miRestartOwsTimer_Click;
 
-            var mi6 = e.ActionMenuItems.Add("Start timer jobs");
-            mi6.Click += miRestartTimerJob_Click;
+            var miRestartTimerJob = e.ActionMenuItems.Add("Start timer jobs");
+            miRestartTimerJob.Click += miRestartTimerJob_Click;
         }
 
         /// <summary>
