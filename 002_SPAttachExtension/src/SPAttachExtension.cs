@@ -14,6 +14,7 @@ using EnvDTE80;
 using System.Management;
 using Microsoft.VisualStudio.SharePoint.Deployment;
 using System.ServiceProcess;
+using Microsoft.VisualStudio.Shell.Interop;
 
 namespace SPAttachExtension
 {
@@ -38,7 +39,6 @@ namespace SPAttachExtension
             #region AttachVsspHost4
 
             ISharePointProject project = context.Project;
-            ISharePointConnection spDevEnv = project.SharePointConnection;
             Project projectDTE = project.ProjectService.Convert<ISharePointProject, Project>(project);
             AttachProcessHelpers ah = new AttachProcessHelpers(projectDTE.DTE);
 
@@ -392,9 +392,9 @@ namespace SPAttachExtension
             {
                 int hr;
                 string strValue;
-                // The value 1 is the storage type argument passed to IVsBuildPropertyStorage. An
-                // empty configuration name means the property is not tied to one configuration.
-                hr = projectStorage.GetPropertyValue(ProjectFilePropertyId, string.Empty, 1, out strValue);
+                // The property is stored in the project file. An empty configuration name means the
+                // property is not tied to one configuration.
+                hr = projectStorage.GetPropertyValue(ProjectFilePropertyId, string.Empty, (uint)_PersistStorageType.PST_PROJECT_FILE, out strValue);
                 if (!Microsoft.VisualStudio.ErrorHandler.Succeeded(hr) || string.IsNullOrEmpty(strValue))
                 {
                     strValue = ProjectFilePropertyDefaultValue;
@@ -409,7 +409,7 @@ namespace SPAttachExtension
                 // Entries are joined with '|', the same separator the getter splits on. A job name
                 // that itself contains '|' comes back as two entries.
                 var strValue = (value == null) ? string.Empty : string.Join("|", value);
-                projectStorage.SetPropertyValue(ProjectFilePropertyId, string.Empty, 1, strValue);
+                projectStorage.SetPropertyValue(ProjectFilePropertyId, string.Empty, (uint)_PersistStorageType.PST_PROJECT_FILE, strValue);
             }
         }
     }

@@ -17,18 +17,16 @@ namespace SPVSExtension
 
         public AttachProcessHelper(DTE dte)
         {
-            // The casts throw if the object passed in does not expose DTE2 and the debugger
-            // interface.
+            // The cast throws if the object passed in does not expose DTE2.
             _dte = dte;
             _dte2 = (DTE2)dte;
-            _debugger = (EnvDTE.Debugger)_dte2.Debugger;
+            _debugger = _dte2.Debugger;
         }
 
         public Process2 GetProcessByName(string processName)
         {
             Processes processes = _debugger.LocalProcesses;
 
-            Process2 retVal = null;
             foreach (Process2 proc in processes)
             {
                 // The name test is a case-sensitive substring match, and the first match in
@@ -39,7 +37,7 @@ namespace SPVSExtension
                 }
             }
 
-            return retVal;
+            return null;
         }
     }
 }

@@ -111,7 +111,7 @@ namespace SPVSExtension
             // The first call with a null buffer only reports the size required; that size becomes
             // the reusable buffer size.
             CacheEntryInfoBufferSizeInitial = CacheEntryInfoBufferSize;
-            CacheEntryInfoBuffer = Marshal.AllocHGlobal((int)CacheEntryInfoBufferSize);
+            CacheEntryInfoBuffer = Marshal.AllocHGlobal(CacheEntryInfoBufferSize);
             enumHandle = FindFirstUrlCacheEntry(null, CacheEntryInfoBuffer,
                                                 ref CacheEntryInfoBufferSize);
 
