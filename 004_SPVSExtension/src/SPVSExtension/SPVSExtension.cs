@@ -92,8 +92,7 @@ namespace SPVSExtension
         private void miRestartOwsTimer_Click(object sender, MenuItemEventArgs e)
         {
             LogToOutputWindows("Restarting OWSTIMER service...");
-            // Waits up to 10 for each stop and start state change; the unit is set by
-            // RestartService.
+            // Waits up to 10 seconds for each stop and start state change.
             if (ExtensionHelper.RestartService("SPTimerV4", 10))
                 LogToOutputWindows("OWSTIMER service restarted");
             else
